@@ -1,5 +1,6 @@
 /*
- * Keeps one application-wide radio player and releases it when the application exits.
+ * Starts the launcher: keeps one application-wide radio player, started with the application, and
+ * releases it when the application exits.
  */
 using System.Windows;
 using Microsoft.Win32;
@@ -12,6 +13,21 @@ namespace L2Launcher
 
         // True if launched with --radio-only
         public static bool RadioOnly { get; private set; }
+
+        [STAThread]
+        public static void Main()
+        {
+            new App().Run();
+        }
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            RadioOnly = e.Args.Contains("--radio-only");
+            // The radio host lives on this application's dispatcher and listens on 127.0.0.1:9021.
+            Radio = new L2Launcher.Services.RadioService(Dispatcher);
+            Radio.Start();
+        }
 
         public static void StopRadio()
         {
