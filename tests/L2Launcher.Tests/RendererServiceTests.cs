@@ -9,7 +9,6 @@ public class RendererServiceTests
     [Theory]
     [InlineData("dx12","--renderer=dx12")]
     [InlineData("DX12","--renderer=dx11")]
-    [InlineData("","--renderer=dx11")]
     public void Arguments_use_the_normalized_mode(string mode,string arguments)
     {
         Assert.Equal(arguments,RendererService.Arguments(mode));

@@ -8,7 +8,7 @@ namespace L2Launcher.Tests;
 public class SignedReleaseTests
 {
     const string Hash="abcdef0123456789abcdef0123456789abcdef0123456789abcdef0123456789";
-    const string Entry="<normal path=\"a.dll\" sha256=\""+Hash+"\" size=\"1\"/>";
+    public const string Entry="<normal path=\"a.dll\" sha256=\""+Hash+"\" size=\"1\"/>";
     static readonly DateTimeOffset Now=DateTimeOffset.UtcNow;
 
     /// <summary>An update list generated genOffset seconds from now, valid for lifetime seconds.</summary>

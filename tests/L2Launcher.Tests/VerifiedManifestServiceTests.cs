@@ -30,7 +30,7 @@ public class VerifiedManifestServiceTests
     [Fact]
     public async Task LoadManifestAsync_returns_the_verified_entries()
     {
-        byte[] list=SignedReleaseTests.List("<normal path=\"a.dll\" sha256=\""+new string('a',64)+"\" size=\"1\"/>",1);
+        byte[] list=SignedReleaseTests.List(SignedReleaseTests.Entry,1);
         var files=await Serving(list,TestKey.Sign(list),url=>new VerifiedManifestService(new HttpClient()).LoadManifestAsync(url));
         Assert.Equal("a.dll",Assert.Single(files).Path);
     }
@@ -38,7 +38,7 @@ public class VerifiedManifestServiceTests
     [Fact]
     public async Task LoadManifestAsync_refuses_a_signature_over_384_bytes()
     {
-        byte[] list=SignedReleaseTests.List("<normal path=\"a.dll\" sha256=\""+new string('a',64)+"\" size=\"1\"/>",1);
+        byte[] list=SignedReleaseTests.List(SignedReleaseTests.Entry,1);
         var error=await Serving(list,[..TestKey.Sign(list),0],url=>Assert.ThrowsAsync<InvalidDataException>(()=>new VerifiedManifestService(new HttpClient()).LoadManifestAsync(url)));
         Assert.Contains("too large",error.Message);
     }
