@@ -208,9 +208,9 @@ public sealed class RadioService : IDisposable
         {
             var listener = new HttpListener();
             listener.Prefixes.Add(_prefix);
-            // Writes to a client that has gone away do not throw, which matters for long-running
-            // relay responses and late control replies.
-            listener.IgnoreWriteExceptions = true;
+            // Writes to a client that has gone away throw, so a relay whose player dropped the
+            // connection stops copying; Handle and the relay catch the failure and close.
+            listener.IgnoreWriteExceptions = false;
             listener.Start();
             _listener = listener;
             // A background thread does not keep the process alive if Dispose is never called.
