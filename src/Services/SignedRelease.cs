@@ -31,7 +31,7 @@ public static class SignedRelease
         if(root.Name!="files"||(string?)root.Attribute("schema")!="2"||(string?)root.Attribute("project")!="selleno-classic306")throw new InvalidDataException("This update list is for a different client.");
         // Throws InvalidDataException when the attribute is absent; a value that is not a number
         // throws long.Parse's FormatException instead.
-        long Number(XElement x,string y)=>long.Parse((string?)x.Attribute(y)??throw new InvalidDataException("Incomplete update list."),CultureInfo.InvariantCulture);
+        long Number(XElement element,string attribute)=>long.Parse((string?)element.Attribute(attribute)??throw new InvalidDataException("Incomplete update list."),CultureInfo.InvariantCulture);
         long generated=Number(root,"generated"),expires=Number(root,"expires");
         // A list may be dated at most 300 seconds ahead of the local clock, must not have expired
         // yet, and may span at most 604800 seconds, which is seven days.
