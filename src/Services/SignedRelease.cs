@@ -25,7 +25,7 @@ public static class SignedRelease
         using MemoryStream stream=new(content,false);
         // DTDs are prohibited and no resolver is set, so parsing the signed XML never fetches
         // external content.
-        var settings=new XmlReaderSettings { DtdProcessing=DtdProcessing.Prohibit, XmlResolver=null, MaxCharactersInDocument=4*1024*1024 };
+        var settings=new XmlReaderSettings { DtdProcessing=DtdProcessing.Prohibit, XmlResolver=null, MaxCharactersInDocument=MaxManifestBytes };
         using XmlReader reader=XmlReader.Create(stream,settings);
         XElement root=XDocument.Load(reader).Root??throw new InvalidDataException("Missing update list.");
         if(root.Name!="files"||(string?)root.Attribute("schema")!="2"||(string?)root.Attribute("project")!="selleno-classic306")throw new InvalidDataException("This update list is for a different client.");

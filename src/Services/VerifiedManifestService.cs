@@ -28,7 +28,7 @@ public sealed class VerifiedManifestService
     }
     public async Task<List<ManifestFile>> LoadManifestAsync(string manifestUrl,CancellationToken cancellationToken=default)
     {
-        byte[] content=await Bounded(manifestUrl,4*1024*1024,cancellationToken);
+        byte[] content=await Bounded(manifestUrl,SignedRelease.MaxManifestBytes,cancellationToken);
         // The signature is fetched from the list's URL with ".sig" appended and may be at most 384
         // bytes.
         byte[] signature=await Bounded(manifestUrl+".sig",384,cancellationToken);
